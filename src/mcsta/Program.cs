@@ -146,6 +146,7 @@ namespace Modest.Executables.Mcsta
 
 			var analysisEngine = (IAnalysisEngine)(object)Modest.Modularity.Components.Instance.GetRequired(analysisTool.AnalysisEngine);
 			analysisEngine.EngineParameters.SetValue("CollectDiagnostics", parameters.CollectDiagnostics);
+			analysisEngine.EngineParameters.SetValue("ThreadCount", parameters.ThreadCount);
 
 			var analysisResults = analysisTool.Analyze(parameters, model, experiments, operationState, errors);
 

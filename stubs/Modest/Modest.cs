@@ -1,4 +1,4 @@
-// Stand-in for the Modest Toolset's framework library (Modest.dll): components, command line, operation state, errors and experiments.
+// Stand-in for the Modest Toolset's framework library (Modest.dll).
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -13,31 +13,20 @@ using Modest.Modularity;
 
 namespace Modest.Modularity
 {
-	public sealed class ComponentAttribute : Attribute
+	public sealed class ComponentAttribute(string id, string name) : Attribute
 	{
-		public readonly Guid Id;
-		public readonly string Name;
-
-		public ComponentAttribute(string id, string name)
-		{
-			this.Id = new Guid(id);
-			this.Name = name;
-		}
+		public readonly Guid Id = new(id);
+		public readonly string Name = name;
 	}
 
-	public sealed class MissingComponentException : Exception
+	public sealed class MissingComponentException(Guid componentId) : Exception
 	{
-		public readonly Guid ComponentId;
-
-		public MissingComponentException(Guid componentId)
-		{
-			this.ComponentId = componentId;
-		}
+		public readonly Guid ComponentId = componentId;
 	}
 
 	public sealed class Components
 	{
-		public static readonly Components Instance = new Components();
+		public static readonly Components Instance = new();
 		public readonly Dictionary<string, Guid> InputToolchains = new(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<Guid, object> instances = new();
 
@@ -48,14 +37,13 @@ namespace Modest.Modularity
 			foreach (var type in Assembly.LoadFrom(path).GetTypes()) {
 				var attribute = type.GetCustomAttribute<ComponentAttribute>();
 				if (attribute == null) continue;
-				if ((this.instances[attribute.Id] = Activator.CreateInstance(type)) is IInputToolchain) this.InputToolchains[attribute.Name] = attribute.Id;
+				if ((instances[attribute.Id] = Activator.CreateInstance(type)) is IInputToolchain) InputToolchains[attribute.Name] = attribute.Id;
 			}
 		}
 
 		public object GetRequired(Guid id)
 		{
-			if (!this.instances.TryGetValue(id, out var instance)) throw new MissingComponentException(id);
-			return instance;
+			return instances.TryGetValue(id, out var instance) ? instance : throw new MissingComponentException(id);
 		}
 	}
 }
@@ -74,12 +62,12 @@ namespace Modest.CommandLine
 
 		public string this[string name]
 		{
-			set { this.errors[name] = value; }
+			set { errors[name] = value; }
 		}
 
 		public string Error
 		{
-			get { return string.Join(" ", this.errors.Values.OfType<string>()); }
+			get { return string.Join(" ", errors.Values.OfType<string>()); }
 		}
 
 		protected virtual void OnPropertyChanged(string propertyName) { }
@@ -87,33 +75,20 @@ namespace Modest.CommandLine
 		public abstract object Clone();
 	}
 
-	public sealed class ParameterAttribute : Attribute
+	public sealed class ParameterAttribute(string name) : Attribute
 	{
+		public readonly string Name = name;
 		public string Shortcut, Placeholder;
 		public bool AllowMultipleValues;
-
-		public ParameterAttribute(string name)
-		{
-			this.Name = name;
-		}
-
-		public string Name { get; }
 	}
 
 	public sealed class InputToolchainAttribute : Attribute
 	{
 	}
 
-	public sealed class CommandLineParser
+	public sealed class CommandLineParser(Type[] types)
 	{
-		private readonly Type[] types;
-		private readonly PropertyInfo[] properties;
-
-		public CommandLineParser(Type[] types)
-		{
-			this.types = types;
-			this.properties = types.SelectMany(t => t.GetProperties()).Where(p => p.IsDefined(typeof(ParameterAttribute))).ToArray();
-		}
+		private readonly PropertyInfo[] properties = types.SelectMany(t => t.GetProperties()).Where(p => p.IsDefined(typeof(ParameterAttribute))).ToArray();
 
 		private static ParameterAttribute Parameter(PropertyInfo property)
 		{
@@ -125,7 +100,7 @@ namespace Modest.CommandLine
 			var files = new List<string>();
 			for (var i = 0; i < args.Length; i++) {
 				var arg = args[i];
-				var property = this.properties.FirstOrDefault(p => Parameter(p).Name != null && (arg == "--" + Parameter(p).Name || arg == "-" + Parameter(p).Shortcut));
+				var property = properties.FirstOrDefault(p => Parameter(p).Name != null && (arg == "--" + Parameter(p).Name || arg == "-" + Parameter(p).Shortcut));
 				if (!arg.StartsWith('-')) {
 					files.Add(arg);
 				} else if (property == null) {
@@ -135,10 +110,10 @@ namespace Modest.CommandLine
 				} else if (++i == args.Length) {
 					throw new ParsingException("Missing value for option \"" + arg + "\".");
 				} else {
-					property.SetValue(target, Parameter(property).AllowMultipleValues ? ((string[])property.GetValue(target) ?? new string[0]).Append(args[i]).ToArray() : Convert(property, args[i], arg));
+					property.SetValue(target, Parameter(property).AllowMultipleValues ? ((string[])property.GetValue(target) ?? []).Append(args[i]).ToArray() : Convert(property, args[i], arg));
 				}
 			}
-			if (files.Count > 0) this.properties.First(p => Parameter(p).Name == null).SetValue(target, files.ToArray());
+			if (files.Count > 0) properties.First(p => Parameter(p).Name == null).SetValue(target, files.ToArray());
 		}
 
 		private static object Convert(PropertyInfo property, string text, string option)
@@ -158,8 +133,8 @@ namespace Modest.CommandLine
 		public void PrintUsageInformation()
 		{
 			Console.WriteLine("Usage: " + CommandLineHelper.ExecutableName + " [options] files");
-			foreach (var type in this.types) Console.WriteLine(type.GetCustomAttribute<DescriptionAttribute>().Description);
-			foreach (var property in this.properties) {
+			foreach (var type in types) Console.WriteLine(type.GetCustomAttribute<DescriptionAttribute>().Description);
+			foreach (var property in properties) {
 				var parameter = Parameter(property);
 				var value = property.GetCustomAttribute<DefaultValueAttribute>()?.Value;
 				if (parameter.Name == null) continue;
@@ -168,9 +143,8 @@ namespace Modest.CommandLine
 			}
 		}
 
-		public sealed class ParsingException : Exception
+		public sealed class ParsingException(string message) : Exception(message)
 		{
-			public ParsingException(string message) : base(message) { }
 		}
 	}
 
@@ -194,7 +168,7 @@ namespace Modest.CommandLine
 		public static IInputToolchain SelectInputToolchain(string[] files)
 		{
 			var toolchain = Components.Instance.InputToolchains.Values.Select(Components.Instance.GetRequired).OfType<IInputToolchain>().FirstOrDefault(t => files?.All(f => Path.GetExtension(f) == t.FileExtension) == true);
-			if (toolchain == null) Console.Error.WriteLine((files == null ? "No input files specified." : "No input toolchain reads \"" + string.Join("\", \"", files) + "\".") + "\nUse " + ExecutableName + " --help to show usage information.");
+			if (toolchain == null) Console.Error.WriteLine((files == null ? "No input files specified." : "No input toolchain for " + string.Join(", ", files) + ".") + "\nUse " + ExecutableName + " --help to show usage information.");
 			return toolchain;
 		}
 
@@ -264,33 +238,19 @@ namespace Modest
 		void WriteResults(StreamWriterTextStream output);
 	}
 
-	public sealed class StreamWriterTextStream
+	public sealed class StreamWriterTextStream(TextWriter writer)
 	{
-		private readonly TextWriter writer;
-
-		public StreamWriterTextStream(TextWriter writer)
-		{
-			this.writer = writer;
-		}
-
 		public void WriteLine(string line)
 		{
-			this.writer.WriteLine(line);
+			writer.WriteLine(line);
 		}
 	}
 
-	public sealed class DocumentLocation
+	public sealed class DocumentLocation(string document, int line = 0, int column = 0)
 	{
-		private readonly string text;
-
-		public DocumentLocation(string document, int line = 0, int column = 0)
-		{
-			this.text = line == 0 ? document : document + "(" + line + "," + column + ")";
-		}
-
 		public override string ToString()
 		{
-			return this.text;
+			return line == 0 ? document : document + "(" + line + "," + column + ")";
 		}
 	}
 
@@ -300,19 +260,13 @@ namespace Modest
 		IErrorHandler GetLocationErrorHandler(DocumentLocation location, Guid source);
 	}
 
-	public sealed class ConsoleOutputHandler : IErrorHandler
+	public sealed class ConsoleOutputHandler(DocumentLocation fallback) : IErrorHandler
 	{
-		public static readonly ConsoleOutputHandler Instance = new ConsoleOutputHandler(null);
-		private readonly DocumentLocation location;
-
-		private ConsoleOutputHandler(DocumentLocation location)
-		{
-			this.location = location;
-		}
+		public static readonly ConsoleOutputHandler Instance = new(null);
 
 		public void Error(DocumentLocation location, string message)
 		{
-			Console.Error.WriteLine((location ?? this.location) + ": error: " + message);
+			Console.Error.WriteLine((location ?? fallback) + ": error: " + message);
 		}
 
 		public IErrorHandler GetLocationErrorHandler(DocumentLocation location, Guid source)
@@ -326,58 +280,51 @@ namespace Modest
 		}
 	}
 
-	public sealed class OperationState
+	public sealed class OperationState(CancellationToken token, int interval)
 	{
 		private readonly Stopwatch watch = Stopwatch.StartNew();
-		private readonly int interval;
 		private OperationState parent;
 		private double weight, progress;
 		private string status;
 
-		public OperationState(CancellationToken token, int interval)
-		{
-			this.CancellationToken = token;
-			this.interval = interval;
-		}
-
 		public event Action Changed;
-		public CancellationToken CancellationToken { get; }
+		public CancellationToken CancellationToken { get; } = token;
 
 		public string Status
 		{
-			get { return this.status; }
+			get { return status; }
 			set {
-				this.status = value;
-				if (this.parent != null) this.parent.Status = value;
-				this.Report(true);
+				status = value;
+				parent?.Status = value;
+				Report(true);
 			}
 		}
 
 		public double Progress
 		{
-			get { return this.progress; }
+			get { return progress; }
 			set {
-				if (this.parent != null) this.parent.Progress += (value - this.progress) * this.weight;
-				this.progress = value;
-				this.Report(false);
+				parent?.Progress += (value - progress) * weight;
+				progress = value;
+				Report(false);
 			}
 		}
 
 		public OperationState[] Bind(float[] weights)
 		{
-			return weights.Select(w => new OperationState(this.CancellationToken, this.interval) { parent = this, weight = w / weights.Sum() }).ToArray();
+			return weights.Select(w => new OperationState(CancellationToken, interval) { parent = this, weight = w / weights.Sum() }).ToArray();
 		}
 
 		public void MarkCompleted()
 		{
-			this.Report(true);
+			this.Changed = null;
 		}
 
 		private void Report(bool now)
 		{
-			if (!now && this.watch.ElapsedMilliseconds < this.interval) return;
-			this.watch.Restart();
-			this.Changed?.Invoke();
+			if (!now && watch.ElapsedMilliseconds < interval) return;
+			watch.Restart();
+			Changed?.Invoke();
 		}
 	}
 
@@ -390,30 +337,22 @@ namespace Modest
 
 		public static Experiment[] Parse(IDictionary<string, Type> parameters, string[] strings, CultureInfo culture, IErrorHandler errors)
 		{
-			Experiment[] Fail(string message)
-			{
-				errors.Error(null, message);
-				return null;
+			var name = "";
+			try {
+				return (strings ?? [""]).Select(text => {
+					var experiment = new Experiment();
+					foreach (var parts in text.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(a => a.Split('=', 2))) experiment[name = parts[0].Trim()] = System.Convert.ChangeType(parts[1].Trim(), parameters[name], culture);
+					name = parameters.Keys.FirstOrDefault(k => !experiment.ContainsKey(k));
+					return name == null ? experiment : throw new ArgumentException();
+				}).ToArray();
+			} catch (KeyNotFoundException) {
+				errors.Error(null, "Unknown constant \"" + name + "\".");
+			} catch (ArgumentException) {
+				errors.Error(null, "No value given for constant \"" + name + "\".");
+			} catch (Exception) {
+				errors.Error(null, "Invalid value for constant \"" + name + "\".");
 			}
-
-			var experiments = new List<Experiment>();
-			foreach (var text in strings ?? new[] { "" }) {
-				var experiment = new Experiment();
-				foreach (var assignment in text.Split(',', StringSplitOptions.RemoveEmptyEntries)) {
-					var parts = assignment.Split('=', 2);
-					var name = parts[0].Trim();
-					if (!parameters.TryGetValue(name, out var type)) return Fail("Unknown constant \"" + name + "\".");
-					try {
-						experiment[name] = System.Convert.ChangeType(parts[1].Trim(), type, culture);
-					} catch (Exception) {
-						return Fail("Invalid value for constant \"" + name + "\".");
-					}
-				}
-				var missing = parameters.Keys.FirstOrDefault(k => !experiment.ContainsKey(k));
-				if (missing != null) return Fail("No value given for constant \"" + missing + "\".");
-				experiments.Add(experiment);
-			}
-			return experiments.ToArray();
+			return null;
 		}
 	}
 }
