@@ -144,7 +144,8 @@ public sealed class ValueIterationEngine : IAnalysisEngine
 					Console.Error.WriteLine("Warning: " + name + " did not converge.");
 					break;
 				}
-				var (old, next) = (values, values = (double[])values.Clone());
+				var old = values;
+				var next = values = (double[])values.Clone();
 				Parallel.For(0, count, options, s => {
 					var sums = choices[s].Select(c => c.Sum(t => t.Probability * old[t.Target]));
 					if (!known[s]) next[s] = maximum ? sums.Max() : sums.Min();
