@@ -34,7 +34,7 @@ namespace Modest.Executables.Mcsta
 			var parameters = new McstaParams();
 			var parser = new CommandLine.CommandLineParser(new[] { typeof(McstaParams) });
 			try {
-				parser.Parse((IParameterObject)parameters, args);
+				parser.Parse(parameters, args);
 			} catch (CommandLine.CommandLineParser.ParsingException ex) {
 				UsageError(ex.Message);
 				return;
@@ -78,7 +78,7 @@ namespace Modest.Executables.Mcsta
 			if (parameters.InputFormalism == Guid.Empty) {
 				inputToolchain = CommandLineHelper.SelectInputToolchain(parameters.InputFiles);
 			} else {
-				inputToolchain = (IInputToolchain)(object)Modest.Modularity.Components.Instance.GetRequired(parameters.InputFormalism);
+				inputToolchain = (IInputToolchain)Modest.Modularity.Components.Instance.GetRequired(parameters.InputFormalism);
 			}
 			if (inputToolchain == null) return;
 
@@ -134,7 +134,7 @@ namespace Modest.Executables.Mcsta
 		private IAnalysisResults AnalyseModel(IModel model, McstaParams parameters, OperationState operationState, IErrorHandler errors)
 		{
 			var toolchainId = new Guid("91BA9FE8-149D-49CC-A180-3FD5DD846098");
-			var analysisTool = (IAnalysisToolchain)(object)Modest.Modularity.Components.Instance.GetRequired(toolchainId);
+			var analysisTool = (IAnalysisToolchain)Modest.Modularity.Components.Instance.GetRequired(toolchainId);
 
 			var experiments = Experiment.Parse(
 				analysisTool.GetExperimentParameters(parameters, model),
@@ -144,7 +144,7 @@ namespace Modest.Executables.Mcsta
 			);
 			if (experiments == null) return null;
 
-			var analysisEngine = (IAnalysisEngine)(object)Modest.Modularity.Components.Instance.GetRequired(analysisTool.AnalysisEngine);
+			var analysisEngine = (IAnalysisEngine)Modest.Modularity.Components.Instance.GetRequired(analysisTool.AnalysisEngine);
 			analysisEngine.EngineParameters.SetValue("CollectDiagnostics", parameters.CollectDiagnostics);
 			analysisEngine.EngineParameters.SetValue("ThreadCount", parameters.ThreadCount);
 
