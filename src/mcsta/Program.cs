@@ -148,9 +148,7 @@ namespace Modest.Executables.Mcsta
 			analysisEngine.EngineParameters.SetValue("CollectDiagnostics", parameters.CollectDiagnostics);
 			analysisEngine.EngineParameters.SetValue("ThreadCount", parameters.ThreadCount);
 
-			var analysisResults = analysisTool.Analyze(parameters, model, experiments, operationState, errors);
-
-			return analysisResults;
+			return analysisTool.Analyze(parameters, model, experiments, operationState, errors);
 		}
 
 		[DefaultProperty("InputFile")]
